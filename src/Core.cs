@@ -89,3 +89,90 @@ class LanPort { public string Name, Desc, Src; public List<LanSetting> Sets = ne
     /// </summary>
     public bool Active { get { return Ok && Sets.All(s => s.Done); } }
     public override string ToString() { return Name + " (" + Desc + ") [" + (Ok ? string.Join(", ", Sets.Select(s => s.ToString()).ToArray()) : "driver không có cài đặt") + "; dò: " + Src + "]"; } }
+
+// Dữ liệu, nhật ký lỗi, danh sách app, chế độ điện, cổng LAN; các công cụ Windows chạy qua Run.
+static class Core {
+    const string HIGH = "8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c", BALANCED = "381b4222-f694-41f0-9685-ff5bb260df2e";
+    const string RUNKEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", TASK = "UnlockPower-DonDep";
+    static readonly string[] LanKw = { "*EEE", "AdvancedEEE", "EnableGreenEthernet", "GigaLite", "PowerSavingMode", "ULPMode", "*SelectiveSuspend" };
+    public static string DataDir { get {
+        string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "UnlockPower");
+        Directory.CreateDirectory(d); return d; } }
+    static string F(string name) { return Path.Combine(DataDir, name); }
+
+    public static void Err(string msg) { try { File.AppendAllText(F("loi.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + msg + Environment.NewLine, Encoding.UTF8); } catch { } }
+    public static string[] PendingErrors() { try { return File.Exists(F("loi.txt")) ? File.ReadAllLines(F("loi.txt"), Encoding.UTF8) : new string[0]; } catch { return new string[0]; } }
+    // Chỉ bỏ n dòng đầu (đã gửi); dòng ghi thêm trong lúc gửi vẫn giữ.
+    public static void ClearErrors(int n) { if (n <= 0) return; try { File.WriteAllLines(F("loi.txt"), PendingErrors().Skip(n).ToArray(), Encoding.UTF8); } catch { } }
+    public static void Accept() { try { File.WriteAllText(F("dongy.txt"), "Đồng ý miễn trừ trách nhiệm: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), Encoding.UTF8); } catch { } }
+    public static bool IsAdmin() { try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); } catch { return false; } }
+
+    // danhsach.txt: mỗi dòng "1|app.exe" (bật) hoặc "0|app.exe".
+    public static List<Entry> LoadList() {
+        var l = new List<Entry>();
+        try { if (File.Exists(F("danhsach.txt"))) foreach (string s in File.ReadAllLines(F("danhsach.txt"), Encoding.UTF8)) {
+            string[] p = s.Split('|'); if (p.Length == 2 && p[1].Trim() != "") l.Add(new Entry { On = p[0] == "1", Exe = p[1].Trim() }); } } catch { }
+        return l; }
+    public static void SaveList(IEnumerable<Entry> list) { File.WriteAllLines(F("danhsach.txt"), list.Select(e => (e.On ? "1|" : "0|") + e.Exe).ToArray(), Encoding.UTF8); }
+    static Process[] Procs(string exe) { return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)); }
+    public static string Status(string exe, bool on) {
+        Process[] ps = Procs(exe);
+        if (ps.Length == 0) return "chưa chạy";
+        if (!on) return "đang chạy (tắt)";
+        bool high = ps.All(p => { try { return p.PriorityClass == ProcessPriorityClass.High; } catch { return false; } });
+        return high ? "đang chạy — đã unlock" : "đang chạy — chưa unlock"; }
+    public static void UnlockApp(string exe) {
+        foreach (Process p in Procs(exe)) try { if (p.PriorityClass != ProcessPriorityClass.High) p.PriorityClass = ProcessPriorityClass.High; } catch (Exception ex) { Err("Unlock " + exe + ": " + ex.Message); } }
+    public static bool AppRunning() { int me = Process.GetCurrentProcess().Id; return Process.GetProcessesByName("UnlockPower").Any(p => p.Id != me); }
+
+    public static bool AutoStartOn() { try { using (var k = Registry.LocalMachine.OpenSubKey(RUNKEY)) return k != null && k.GetValue("UnlockPower") != null; } catch { return false; } }
+    public static void AutoStart(bool on) {
+        using (var k = Registry.LocalMachine.CreateSubKey(RUNKEY)) {
+            if (on) k.SetValue("UnlockPower", "\"" + Application.ExecutablePath + "\" /tumo"); else k.DeleteValue("UnlockPower", false); } }
+    public static bool CleanupTaskOn() { return Run("schtasks.exe", "/query /tn " + TASK).Contains(TASK); }
+    // Tác vụ chạy /canhgiu mỗi 10 phút bằng SYSTEM, để trả máy về khi Unlock Power bị tắt ngang.
+    public static void CleanupTask() { Run("schtasks.exe", "/create /f /tn " + TASK + " /tr \"\\\"" + Application.ExecutablePath + "\\\" /canhgiu\" /sc minute /mo 10 /ru SYSTEM /rl highest"); }
+    public static void DonDep() {
+        if (AppRunning()) return;
+        if (PowerOn()) Power(false);
+        foreach (LanPort p in LanPorts(LoadList().Select(e => e.Exe))) if (p.Active) UnlockLan(p, false); }
+
+    public static string ActivePlan() { var m = System.Text.RegularExpressions.Regex.Match(Run("powercfg.exe", "/getactivescheme"), @"\((.*)\)"); return m.Success ? m.Groups[1].Value : ""; }
+    public static bool PowerOn() { return Run("powercfg.exe", "/getactivescheme").Contains(HIGH); }
+    public static void Power(bool on) {
+        string saved = F("chedodien.txt");
+        if (on) {
+            var m = System.Text.RegularExpressions.Regex.Match(Run("powercfg.exe", "/getactivescheme"), "[0-9a-fA-F-]{36}");
+            if (m.Success && m.Value.ToLower() != HIGH) File.WriteAllText(saved, m.Value);
+            Run("powercfg.exe", "/setactive " + HIGH);
+        } else {
+            Run("powercfg.exe", "/setactive " + (File.Exists(saved) ? File.ReadAllText(saved).Trim() : BALANCED));
+            try { File.Delete(saved); } catch { } } }
+
+    // Cổng LAN mà các app đang in qua (IP nội bộ), không có thì cổng của đường mặc định.
+    public static List<LanPort> LanPorts(IEnumerable<string> exes) {
+        string[] names = exes.Select(e => Path.GetFileNameWithoutExtension(e)).Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        string o = PSPublic("$ErrorActionPreference='SilentlyContinue';$n=@(" + string.Join(",", names.Select(x => "'" + x.Replace("'", "''") + "'").ToArray())
+            + ");$kw=@(" + string.Join(",", LanKw.Select(x => "'" + x + "'").ToArray()) + ");$m=[ordered]@{};$ids=@(Get-Process -Name $n|%{[uint32]$_.Id});"
+            + "if($ids.Count){Get-NetTCPConnection -OwningProcess $ids|?{$_.RemoteAddress -match '^(10\\.|192\\.168\\.|172\\.(1[6-9]|2\\d|3[01])\\.|169\\.254\\.)'}|%{$a=@(Get-NetIPAddress -IPAddress $_.LocalAddress)[0].InterfaceAlias;if($a){$m[$a]=@($m[$a])+$_.RemoteAddress|?{$_}|select -Unique}}};"
+            + "if(-not $m.Count){Get-NetRoute -DestinationPrefix '0.0.0.0/0'|select -First 1|%{$m[$_.InterfaceAlias]=@('0.0.0.0/0')}};"
+            + "foreach($a in $m.Keys){$a+'|'+(Get-NetAdapter -Name $a).InterfaceDescription+'|'+($m[$a] -join ',')+'|'+((Get-NetAdapterAdvancedProperty -Name $a|?{$kw -contains $_.RegistryKeyword}|%{$_.RegistryKeyword+'='+($_.RegistryValue -join ' ')}) -join ';')}");
+        var l = new List<LanPort>();
+        foreach (string s in o.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
+            string[] p = s.Split('|'); if (p.Length < 4) continue;
+            var port = new LanPort { Name = p[0], Desc = p[1], Src = p[2] };
+            foreach (string kv in p[3].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) {
+                int i = kv.IndexOf('='); if (i > 0) port.Sets.Add(new LanSetting { Kw = kv.Substring(0, i), Cur = kv.Substring(i + 1).Trim(), Off = "0", On = "1" }); }
+            l.Add(port); }
+        return l; }
+    public static void UnlockLan(LanPort port, bool on) {
+        string n = port.Name.Replace("'", "''");
+        PSPublic(string.Concat(port.Sets.Select(s => "Set-NetAdapterAdvancedProperty -Name '" + n + "' -RegistryKeyword '" + s.Kw + "' -RegistryValue '" + (on ? s.Off : s.On) + "';").ToArray())); }
+
+    public static string PSPublic(string script) { return Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script))); }
+    // Chạy một công cụ của Windows, trả về những gì nó in ra ("" khi không chạy được).
+    static string Run(string exe, string args) {
+        try { var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            using (Process p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; } }
+        catch (Exception ex) { Err(exe + ": " + ex.Message); return ""; } }
+}

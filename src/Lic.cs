@@ -580,3 +580,23 @@ internal static class Lic
         }
     }
 }
+
+// Nội dung một giấy phép đã giải mã (Lic.Parse).
+internal class LicInfo
+{
+    public string Raw;
+    public bool Trial;
+    public bool Enforce;
+    public byte[] Machine = new byte[8];
+    public DateTime Expires;
+    public DateTime Issued;
+    public int MaxPrinters;
+
+    /// <summary>
+    /// A key without expiry: Parse sets Expires to DateTime.MaxValue.
+    /// </summary>
+    public bool Forever
+    {
+        get { return Expires == DateTime.MaxValue; }
+    }
+}
