@@ -107,9 +107,9 @@ class MainForm : Form
     /// Null when the licence may unlock: Lic.Check passes and, for an Enforce key with a printer
     /// limit, the LAN printers in use are not above it. Otherwise the reason.
     /// </summary>
-    private string Why()
+    private string Why() { return Why(Lic.Load()); }
+    private string Why(LicInfo L)
     {
-        LicInfo L = Lic.Load();
         string why = Lic.Check(L);
         if (why == null && L.Enforce && L.MaxPrinters > 0 && pr.Now > L.MaxPrinters)
             why = "Đang dùng " + pr.Now + " máy in LAN, key cho tối đa " + L.MaxPrinters + " — Unlock bị khoá.";
@@ -145,7 +145,7 @@ class MainForm : Form
     private void ShowLines()
     {
         LicInfo L = Lic.Load();
-        string why = Why();
+        string why = Why(L);
         lblLic.Text = why ?? "Key dùng được" + (L.Trial ? " (dùng thử)" : "") + ", hết hạn " + (L.Forever ? "không" : L.Expires.ToLocalTime().ToString("dd/MM/yyyy HH:mm"))
             + ", máy in tối đa " + (L.MaxPrinters == 0 ? "không giới hạn" : L.MaxPrinters.ToString()) + ".";
         lblLic.ForeColor = why == null ? Color.DarkGreen : Color.Firebrick;
@@ -174,7 +174,6 @@ class MainForm : Form
             {
                 Lic.Delete();
                 Core.DonDep();
-                ReadTicks(); ShowLines();
                 Activate("Key đã bị khoá bởi máy chủ (mã " + code + "). Liên hệ ADMIN hoặc mua key mới.");
             }
         }
