@@ -137,12 +137,13 @@ static class Core {
         if (PowerOn()) Power(false);
         foreach (LanPort p in LanPorts(LoadList().Select(e => e.Exe))) if (p.Active) UnlockLan(p, false); }
 
-    public static string ActivePlan() { var m = System.Text.RegularExpressions.Regex.Match(Run("powercfg.exe", "/getactivescheme"), @"\((.*)\)"); return m.Success ? m.Groups[1].Value : ""; }
-    public static bool PowerOn() { return Run("powercfg.exe", "/getactivescheme").Contains(HIGH); }
+    static string Scheme() { return Run("powercfg.exe", "/getactivescheme"); }
+    public static string ActivePlan() { var m = System.Text.RegularExpressions.Regex.Match(Scheme(), @"\((.*)\)"); return m.Success ? m.Groups[1].Value : ""; }
+    public static bool PowerOn() { return Scheme().Contains(HIGH); }
     public static void Power(bool on) {
         string saved = F("chedodien.txt");
         if (on) {
-            var m = System.Text.RegularExpressions.Regex.Match(Run("powercfg.exe", "/getactivescheme"), "[0-9a-fA-F-]{36}");
+            var m = System.Text.RegularExpressions.Regex.Match(Scheme(), "[0-9a-fA-F-]{36}");
             if (m.Success && m.Value.ToLower() != HIGH) File.WriteAllText(saved, m.Value);
             Run("powercfg.exe", "/setactive " + HIGH);
         } else {
