@@ -44,7 +44,7 @@ class MainForm : Form
         lblPrinters = new Label { Location = new Point(16, 400), Size = new Size(608, 22) };
         Controls.AddRange(new Control[] { lblLic, lblRemind, btnKey, btnTrial, lblList, lst, btnAdd, btnDel, chkPower, chkLan, chkAuto, lblPrinters });
 
-        foreach (Entry e in Core.LoadList()) { e.Info = Core.Status(e.Exe, e.On); lst.Items.Add(e, e.On); }
+        foreach (Entry e in Core.LoadList()) lst.Items.Add(e, e.On);
         ReadTicks();
         ShowLines();
 
