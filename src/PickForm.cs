@@ -99,7 +99,8 @@ class PickForm : Form
                 {
                     string path = p.MainModule.FileName;
                     title = FileVersionInfo.GetVersionInfo(path).FileDescription ?? "";
-                    var ic = Icon.ExtractAssociatedIcon(path);
+                    // The image list keeps its own copy, so the extracted icon is released here.
+                    using (var ic = Icon.ExtractAssociatedIcon(path))
                     // The image index follows the list's count, so it stays valid only because
                     // Fill clears the images and items together.
                     if (ic != null) { lv.SmallImageList.Images.Add(ic); img = lv.SmallImageList.Images.Count - 1; }
