@@ -153,7 +153,7 @@ static class Core {
     // Cổng LAN mà các app đang in qua (IP nội bộ), không có thì cổng của đường mặc định.
     public static List<LanPort> LanPorts(IEnumerable<string> exes) {
         string[] names = exes.Select(e => Path.GetFileNameWithoutExtension(e)).Where(n => n.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        string o = PSPublic("$ErrorActionPreference='SilentlyContinue';$n=@(" + string.Join(",", names.Select(x => "'" + x.Replace("'", "''") + "'").ToArray())
+        string o = PowerShell("$ErrorActionPreference='SilentlyContinue';$n=@(" + string.Join(",", names.Select(x => "'" + x.Replace("'", "''") + "'").ToArray())
             + ");$kw=@(" + string.Join(",", LanKw.Select(x => "'" + x + "'").ToArray()) + ");$m=[ordered]@{};$ids=@(Get-Process -Name $n|%{[uint32]$_.Id});"
             + "if($ids.Count){Get-NetTCPConnection -OwningProcess $ids|?{$_.RemoteAddress -match '^(10\\.|192\\.168\\.|172\\.(1[6-9]|2\\d|3[01])\\.|169\\.254\\.)'}|%{$a=@(Get-NetIPAddress -IPAddress $_.LocalAddress)[0].InterfaceAlias;if($a){$m[$a]=@($m[$a])+$_.RemoteAddress|?{$_}|select -Unique}}};"
             + "if(-not $m.Count){Get-NetRoute -DestinationPrefix '0.0.0.0/0'|select -First 1|%{$m[$_.InterfaceAlias]=@('0.0.0.0/0')}};"
@@ -168,9 +168,9 @@ static class Core {
         return l; }
     public static void UnlockLan(LanPort port, bool on) {
         string n = port.Name.Replace("'", "''");
-        PSPublic(string.Concat(port.Sets.Select(s => "Set-NetAdapterAdvancedProperty -Name '" + n + "' -RegistryKeyword '" + s.Kw + "' -RegistryValue '" + (on ? s.Off : s.On) + "';").ToArray())); }
+        PowerShell(string.Concat(port.Sets.Select(s => "Set-NetAdapterAdvancedProperty -Name '" + n + "' -RegistryKeyword '" + s.Kw + "' -RegistryValue '" + (on ? s.Off : s.On) + "';").ToArray())); }
 
-    public static string PSPublic(string script) { return Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script))); }
+    public static string PowerShell(string script) { return Run("powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script))); }
     // Chạy một công cụ của Windows, trả về những gì nó in ra ("" khi không chạy được).
     static string Run(string exe, string args) {
         try { var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };

@@ -53,7 +53,7 @@ internal class Printers
         if (names.Count > 0)
         {
             // Single quotes are doubled so a name can't end the PowerShell string literal.
-            string output = Core.PSPublic("$ErrorActionPreference='SilentlyContinue';$n=@("
+            string output = Core.PowerShell("$ErrorActionPreference='SilentlyContinue';$n=@("
                 + string.Join(",", names.Select(x => "'" + x.Replace("'", "''") + "'").ToArray())
                 + ");$ids=@(Get-Process -Name $n|%{[uint32]$_.Id});if(-not $ids.Count){return};$gw=@(Get-NetRoute -DestinationPrefix '0.0.0.0/0'|%{$_.NextHop});$me=@(Get-NetIPAddress -AddressFamily IPv4|%{$_.IPAddress});Get-NetTCPConnection -OwningProcess $ids|%{$_.RemoteAddress}|?{$_ -match '^(10\\.|192\\.168\\.|172\\.(1[6-9]|2\\d|3[01])\\.|169\\.254\\.)' -and ($gw -notcontains $_) -and ($me -notcontains $_)}|select -Unique");
             foreach (string ip in output.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
