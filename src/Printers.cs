@@ -15,7 +15,7 @@ internal class Printers
     private Dictionary<string, DateTime> seen = new Dictionary<string, DateTime>();
     private string day = "";
 
-    private static string F
+    private static string DayFile
     {
         get { return Path.Combine(Core.DataDir, "mayin.txt"); }
     }
@@ -24,9 +24,9 @@ internal class Printers
     {
         try
         {
-            if (File.Exists(F))
+            if (File.Exists(DayFile))
             {
-                string[] parts = File.ReadAllText(F).Trim().Split('|');
+                string[] parts = File.ReadAllText(DayFile).Trim().Split('|');
                 // The saved counters are kept only if they belong to today's local date. Otherwise
                 // counting starts fresh.
                 if (parts.Length >= 3 && parts[0] == DateTime.Now.ToString("yyyy-MM-dd"))
@@ -76,7 +76,7 @@ internal class Printers
             if (!DayIps.Contains(ip)) DayIps.Add(ip);
         if (Now > DayMax) DayMax = Now;
         // Saved as "date|max|ip,ip,...", the format the constructor reads back.
-        try { File.WriteAllText(F, day + "|" + DayMax + "|" + string.Join(",", DayIps.ToArray())); }
+        try { File.WriteAllText(DayFile, day + "|" + DayMax + "|" + string.Join(",", DayIps.ToArray())); }
         catch { }
     }
 }
