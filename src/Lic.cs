@@ -29,7 +29,7 @@ internal static class Lic
 
     public static void OpenShop(bool renew)
     {
-        try { Process.Start("https://unlock.shop.example" + (renew ? "/#gia-han" : "/#bang-gia")); }
+        try { Process.Start("https://" + SHOP + (renew ? "/#gia-han" : "/#bang-gia")); }
         catch { }
     }
 
@@ -402,7 +402,7 @@ internal static class Lic
             {
                 web.Encoding = Encoding.UTF8;
                 web.Headers[HttpRequestHeader.ContentType] = "application/json";
-                web.Headers[HttpRequestHeader.UserAgent] = "UnlockPower/2.0";
+                web.Headers[HttpRequestHeader.UserAgent] = "UnlockPower/" + VERSION;
                 string text = web.UploadString(Server + path, "POST", JS.Serialize(body));
                 Dictionary<string, object> r = JS.Deserialize<Dictionary<string, object>>(text);
                 // The server's Date header must be within 60 minutes of local UTC before the local
