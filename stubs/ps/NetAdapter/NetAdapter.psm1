@@ -30,7 +30,7 @@ function Get-NetAdapter([string[]]$Name) {
         if ($d.Name -eq 'lo' -or ($Name -and $Name -notcontains $d.Name)) { continue }
         $drv = "$($d.FullName)/device/driver"
         $desc = if (Test-Path $drv) { 'Linux ' + (Split-Path -Leaf (Get-Item $drv).LinkTarget) + ' adapter' } else { 'Linux virtual adapter' }
-        [pscustomobject]@{ Name = $d.Name; InterfaceDescription = $desc; Status = (Get-Content "$($d.FullName)/operstate") }
+        [pscustomobject]@{ Name = $d.Name; InterfaceDescription = $desc }
     }
 }
 

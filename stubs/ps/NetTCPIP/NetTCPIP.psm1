@@ -1,23 +1,18 @@
 # Stand-in for Windows' NetTCPIP module: Get-NetTCPConnection, Get-NetRoute and Get-NetIPAddress,
 # with only the parameters and properties that Unlock Power uses, read from Linux's ss and ip.
 
-function Split-HostPort([string]$s) {
-    $i = $s.LastIndexOf(':')
-    $h = $s.Substring(0, $i).Trim('[', ']') -replace '^::ffff:', '' -replace '%.*$', ''
-    $port = 0; [void][int]::TryParse($s.Substring($i + 1), [ref]$port)
-    [pscustomobject]@{ Address = $h; Port = $port }
+function Get-HostAddress([string]$s) {
+    $s.Substring(0, $s.LastIndexOf(':')).Trim('[', ']') -replace '^::ffff:', '' -replace '%.*$', ''
 }
 
 function Get-NetTCPConnection([uint32[]]$OwningProcess) {
     foreach ($line in (ss -tanpH)) {
         $f = -split $line
         if ($f.Count -lt 5) { continue }
-        $l = Split-HostPort $f[3]; $r = Split-HostPort $f[4]
         $pids = @([regex]::Matches($line, 'pid=(\d+)') | ForEach-Object { [uint32]$_.Groups[1].Value } | Select-Object -Unique)
-        if (-not $pids.Count) { $pids = @([uint32]0) }
         foreach ($p in $pids) {
             if ($OwningProcess -and $OwningProcess -notcontains $p) { continue }
-            [pscustomobject]@{ LocalAddress = $l.Address; LocalPort = $l.Port; RemoteAddress = $r.Address; RemotePort = $r.Port; State = $f[0]; OwningProcess = $p }
+            [pscustomobject]@{ LocalAddress = (Get-HostAddress $f[3]); RemoteAddress = (Get-HostAddress $f[4]); OwningProcess = $p }
         }
     }
 }
@@ -28,7 +23,7 @@ function Get-NetRoute([string]$DestinationPrefix) {
         $prefix = if ($f[0] -eq 'default') { '0.0.0.0/0' } elseif ($f[0] -notmatch '/') { $f[0] + '/32' } else { $f[0] }
         if ($DestinationPrefix -and $prefix -ne $DestinationPrefix) { continue }
         $via = [array]::IndexOf($f, 'via'); $dev = [array]::IndexOf($f, 'dev')
-        [pscustomobject]@{ DestinationPrefix = $prefix; NextHop = $(if ($via -ge 0) { $f[$via + 1] } else { '0.0.0.0' }); InterfaceAlias = $(if ($dev -ge 0) { $f[$dev + 1] } else { '' }) }
+        [pscustomobject]@{ NextHop = $(if ($via -ge 0) { $f[$via + 1] } else { '0.0.0.0' }); InterfaceAlias = $(if ($dev -ge 0) { $f[$dev + 1] } else { '' }) }
     }
 }
 
@@ -39,7 +34,7 @@ function Get-NetIPAddress([string]$AddressFamily, [string[]]$IPAddress) {
         $a = $f[3] -replace '/.*$', ''
         if ($AddressFamily -and $fam -ne $AddressFamily) { continue }
         if ($IPAddress -and $IPAddress -notcontains $a) { continue }
-        [pscustomobject]@{ IPAddress = $a; InterfaceAlias = $f[1]; AddressFamily = $fam; PrefixLength = [int]($f[3] -replace '^.*/', '') }
+        [pscustomobject]@{ IPAddress = $a; InterfaceAlias = $f[1] }
     }
 }
 
